@@ -23,13 +23,14 @@ internal static class Helper {
 	static extern bool InternetSetOption(IntPtr hInternet, int dwOption, IntPtr lpBuffer, int dwBufferLength);
 
 	/// <summary>
-	/// All fields overlay offset 0, like a native union. The long makes it 8 bytes, so Option's
-	/// size and stride match WinINet's layout.
+	/// All fields overlay offset 0, like a native union. The FILETIME makes it 8 bytes with the
+	/// native 4-byte alignment, so Option's size and stride match WinINet's layout (12 bytes in a
+	/// 32-bit process, 16 in a 64-bit one).
 	/// </summary>
 	[StructLayout(LayoutKind.Explicit)] struct OptionValue {
 		[FieldOffset(0)] public int dwValue;
 		[FieldOffset(0)] public IntPtr pszValue;
-		[FieldOffset(0)] public long ftValue;
+		[FieldOffset(0)] public System.Runtime.InteropServices.ComTypes.FILETIME ftValue;
 	}
 	struct Option { public int dwOption; public OptionValue Value; }
 	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] struct OptionList {
