@@ -56,15 +56,15 @@ internal static class Helper {
 			string cmd = a.Length > 0 ? a[0] : "";
 			switch (cmd) {
 				case "get": Get(); return 0;
-				// 3 is DIRECT|PROXY. The bypass list defaults to "<local>".
-				case "set": return Apply(3, a[1], a.Length > 2 ? a[2] : "<local>", null) ? 0 : 2;
-				case "clear": return Apply(1, null, null, null) ? 0 : 2;
+				// The bypass list defaults to "<local>".
+				case "set": return Apply(PROXY_TYPE_DIRECT | PROXY_TYPE_PROXY, a[1], a.Length > 2 ? a[2] : "<local>", null) ? 0 : 2;
+				case "clear": return Apply(PROXY_TYPE_DIRECT, null, null, null) ? 0 : 2;
 				case "clear-ours":
 					using (var r = Registry.CurrentUser.OpenSubKey(Key)) {
 						object en = r == null ? null : r.GetValue("ProxyEnable");
 						string srv = (r != null ? r.GetValue("ProxyServer") as string : "") ?? "";
 						return (en is int && (int)en == 1 && System.Text.RegularExpressions.Regex.IsMatch(srv, @"^127\.0\.0\.1:17[89]\d\d$"))
-							? (Apply(1, null, null, null) ? 0 : 2) : 0;
+							? (Apply(PROXY_TYPE_DIRECT, null, null, null) ? 0 : 2) : 0;
 					}
 				case "restore": {
 					bool enabled = a[1] == "1"; string server = Arg(a, 2), bypass = Arg(a, 3), pac = Arg(a, 4);
